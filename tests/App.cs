@@ -1,7 +1,13 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
+using System.Text;
+using Org.BouncyCastle.Crypto.Signers;
+using Org.BouncyCastle.Math;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.Utilities;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -11,6 +17,7 @@ using Xunit;
 /// prints.
 /// </summary>
 sealed class App : IDisposable {
+  internal static readonly string Repo = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
   internal static readonly string Built = AppDomain.CurrentDomain.BaseDirectory.Replace("/tests/bin/", "/src/bin/");
   internal readonly string Data = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
   internal Process Process;
@@ -35,22 +42,18 @@ sealed class App : IDisposable {
     try { Process.StandardInput.Close(); Process.WaitForExit(10000); } catch (Exception) { }
     try { if (!Process.HasExited) Process.Kill(); } catch (Exception) { }
   }
-}
 
-public class LicenceJobs {
-  const string Required = "{\"error\":\"A valid RENBELIA licence is required for printing or artwork export. Open Activation in the software.\"}";
-
-  [Fact]
-  public void StatusIsNotActivated() {
-    using (App app = new App().Start()) Assert.Equal("{\"allowed\":false,\"reason\":\"not_activated\",\"testMode\":false}", app.Ask("{\"action\":\"status\"}"));
+  /// <summary>
+  /// A header.claims.signature token signed ES256 (r||s) with the stand-in service's manifest key.
+  /// </summary>
+  internal static string Sign(string header, string claims) {
+    string body = B64(Encoding.UTF8.GetBytes(header)) + "." + B64(Encoding.UTF8.GetBytes(claims));
+    string pem = File.ReadAllText(Path.Combine(Repo, "stubs/service/manifest-key.pem"));
+    ECDsaSigner signer = new ECDsaSigner();
+    signer.Init(true, PrivateKeyFactory.CreateKey(Convert.FromBase64String(string.Concat(pem.Split('\n').Where(line => !line.StartsWith("-----"))))));
+    BigInteger[] rs = signer.GenerateSignature(DigestUtilities.CalculateDigest("SHA-256", Encoding.UTF8.GetBytes(body)));
+    return body + "." + B64(Arrays.Concatenate(BigIntegers.AsUnsignedByteArray(32, rs[0]), BigIntegers.AsUnsignedByteArray(32, rs[1])));
   }
 
-  [Fact]
-  public void OutputNeedsTheLicenceBeforeItsContent() {
-    using (App app = new App().Start()) {
-      Assert.Equal(Required, app.Ask("{\"action\":\"authorise\"}"));
-      Assert.Equal(Required, app.Ask("{\"action\":\"export\",\"content\":\"<svg ...>\"}"));
-      Assert.Equal("{\"error\":\"invalid_request\"}", app.Ask("{\"action\":\"print\"}"));
-    }
-  }
+  internal static string B64(byte[] bytes) { return Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_'); }
 }
