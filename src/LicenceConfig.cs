@@ -3,6 +3,7 @@ static class LicenceConfig {
   /// Every update request and download URL must be on this host and port.
   /// </summary>
   internal const string Endpoint = "https://service.example";
+  internal const string ActivationEndpoint = "https://activation-service.example";
   /// <summary>
   /// Signing keys trusted for manifests, keyed by the header's kid; each value is a PEM public key.
   /// </summary>

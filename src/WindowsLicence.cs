@@ -253,10 +253,10 @@ internal static class WindowsLicence {
     }
 
     private static Dictionary<string, object> Post(string route, object body) {
-        Uri baseUri = new Uri("https://activation-service.example");
+        Uri baseUri = new Uri(LicenceConfig.ActivationEndpoint);
         if (baseUri.Scheme != "https" && !LoopbackTest(baseUri)) throw new Denied("setup_pending");
         ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-        HttpWebRequest request = (HttpWebRequest)WebRequest.Create("https://activation-service.example" + route);
+        HttpWebRequest request = (HttpWebRequest)WebRequest.Create(LicenceConfig.ActivationEndpoint + route);
         request.Method = "POST";
         request.ContentType = "application/json";
         request.Timeout = 15000;

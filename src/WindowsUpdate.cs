@@ -14,7 +14,7 @@ using System.Threading;
 static class WindowsUpdate {
   internal const string CurrentVersion = "0.4.2";
   private static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = 20000 };
-  private static readonly string Root = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\');
+  private static readonly string Root = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\', '/');
   private static readonly string InstallDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "PLATESPEC");
   private static readonly string UpdateDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PLATESPEC", "updates");
 

@@ -2,6 +2,8 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net.Sockets;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Text;
 using Org.BouncyCastle.Crypto.Signers;
@@ -17,6 +19,7 @@ using Xunit;
 /// prints.
 /// </summary>
 sealed class App : IDisposable {
+  internal const string NotActivated = "{\"allowed\":false,\"reason\":\"not_activated\",\"testMode\":false}";
   internal static readonly string Repo = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
   internal static readonly string Built = AppDomain.CurrentDomain.BaseDirectory.Replace("/tests/bin/", "/src/bin/");
   internal readonly string Data = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
@@ -56,4 +59,25 @@ sealed class App : IDisposable {
   }
 
   internal static string B64(byte[] bytes) { return Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_'); }
+}
+
+/// <summary>
+/// The stand-in vendor's service, publishing the given release or, with none, no release.
+/// </summary>
+sealed class Service : IDisposable {
+  internal static readonly string Installer = Path.Combine(App.Repo, "stubs/installer/bin/Debug/net48/PLATESPEC-Setup.exe");
+  readonly Process process;
+
+  internal Service(string release = null) {
+    ProcessStartInfo start = new ProcessStartInfo("dotnet", "\"" + Path.Combine(App.Repo, "stubs/service/bin/Debug/net10.0/Service.dll") + "\""
+      + (release == null ? "" : " --release " + release + " --notes \"Faster export.\" --installer \"" + Installer + "\"")) { UseShellExecute = false };
+    start.EnvironmentVariables["Logging__LogLevel__Default"] = "Warning";
+    process = Process.Start(start);
+    for (int attempt = 0; ; attempt++) {
+      try { using (new TcpClient("localhost", new Uri(LicenceConfig.Endpoint).Port)) return; }
+      catch (SocketException) { Assert.True(attempt < 150 && !process.HasExited, "the service did not start"); Thread.Sleep(200); }
+    }
+  }
+
+  public void Dispose() { process.Kill(); process.WaitForExit(10000); }
 }

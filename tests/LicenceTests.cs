@@ -2,11 +2,12 @@ using System;
 using Xunit;
 
 public class LicenceJobs {
+  const string InvalidKey = "{\"allowed\":false,\"reason\":\"invalid_key\",\"testMode\":false}";
   const string Required = "{\"error\":\"A valid RENBELIA licence is required for printing or artwork export. Open Activation in the software.\"}";
 
   [Fact]
   public void StatusIsNotActivated() {
-    using (App app = new App().Start()) Assert.Equal("{\"allowed\":false,\"reason\":\"not_activated\",\"testMode\":false}", app.Ask("{\"action\":\"status\"}"));
+    using (App app = new App().Start()) Assert.Equal(App.NotActivated, app.Ask("{\"action\":\"status\"}"));
   }
 
   [Fact]
@@ -21,9 +22,18 @@ public class LicenceJobs {
   [Fact]
   public void TheDeviceKeyStaysReadableAcrossRuns() {
     using (App app = new App().Start()) {
-      Assert.Equal("{\"allowed\":false,\"reason\":\"invalid_key\",\"testMode\":false}", app.Ask("{\"action\":\"activate\",\"activationKey\":\"PS-abc\"}"));
+      Assert.Equal(InvalidKey, app.Ask("{\"action\":\"activate\",\"activationKey\":\"PS-abc\"}"));
       app.Dispose();
-      Assert.Equal("{\"allowed\":false,\"reason\":\"not_activated\",\"testMode\":false}", app.Start().Ask("{\"action\":\"status\"}"));
+      Assert.Equal(App.NotActivated, app.Start().Ask("{\"action\":\"status\"}"));
+    }
+  }
+
+  [Fact]
+  public void TheLicenceServerRefusesActivation() {
+    using (new Service()) using (App app = new App().Start()) {
+      Assert.Equal("{\"allowed\":false,\"reason\":\"activation_denied\",\"testMode\":false}", app.Ask("{\"action\":\"activate\",\"activationKey\":\"PS-abcdefghijklmnopqrstuvwxyz_-2345\"}"));
+      Assert.Equal(App.NotActivated, app.Ask("{\"action\":\"status\"}"));
+      Assert.Equal(InvalidKey, app.Ask("{\"action\":\"refresh\"}"));
     }
   }
 }
