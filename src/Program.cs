@@ -17,9 +17,8 @@ static class Program {
       string line;
       while ((line = Console.ReadLine()) != null) {
         try {
-          object action;
-          json.Deserialize<Dictionary<string, object>>(line).TryGetValue("action", out action);
-          if (action as string == "check" || action as string == "prepare" || action as string == "install") WindowsUpdate.Run(line);
+          string action = json.Deserialize<Dictionary<string, object>>(line).TryGetValue("action", out object value) ? value as string : null;
+          if (action == "check" || action == "prepare" || action == "install") WindowsUpdate.Run(line);
           else WindowsLicence.Run(line);
         } catch (Exception error) {
           Console.WriteLine(json.Serialize(new { error = error.Message }));

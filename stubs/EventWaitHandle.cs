@@ -24,9 +24,16 @@ namespace System.Threading {
 
     public static EventWaitHandle OpenExisting(string name) {
       EventWaitHandle handle = new EventWaitHandle(name, false);
-      string state = File.Exists(handle.path) ? File.ReadAllText(handle.path) : "";
-      if (!Directory.Exists("/proc/" + state.Split(' ')[0])) throw new WaitHandleCannotBeOpenedException();
+      int owner;
+      if (!int.TryParse(handle.State().Split(' ')[0], out owner) || !Directory.Exists("/proc/" + owner)) throw new WaitHandleCannotBeOpenedException();
       return handle;
+    }
+
+    /// <summary>
+    /// What the file holds, or nothing once its owner has disposed of it.
+    /// </summary>
+    private string State() {
+      try { return File.ReadAllText(path); } catch (FileNotFoundException) { return ""; }
     }
 
     public bool Set() {
@@ -35,7 +42,7 @@ namespace System.Threading {
     }
 
     public bool WaitOne() {
-      while (!File.ReadAllText(path).EndsWith(" set")) Thread.Sleep(100);
+      while (!State().EndsWith(" set")) Thread.Sleep(100);
       return true;
     }
 
