@@ -3,9 +3,12 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Security.Cryptography;
+using System.Text;
+using System.Text.RegularExpressions;
 using System.Web.Script.Serialization;
 using System.Diagnostics;
 using System.Threading;
+using System.Windows.Forms;
 
 /// <summary>
 /// Checks the vendor's signed release manifest, downloads and verifies the installer, and applies
@@ -23,7 +26,7 @@ static class WindowsUpdate {
   /// The event name depends only on the lowercased install path with trailing separators removed,
   /// so the app and the helper derive the same name however the path is spelled.
   /// </summary>
-  internal static string ShutdownName(string directory) { return "Local\\PLATESPEC.Shutdown." + Hash(System.Text.Encoding.UTF8.GetBytes(directory.TrimEnd('\\', '/').ToLowerInvariant())); }
+  internal static string ShutdownName(string directory) { return "Local\\PLATESPEC.Shutdown." + Hash(Encoding.UTF8.GetBytes(directory.TrimEnd('\\', '/').ToLowerInvariant())); }
   private static string Text(Dictionary<string, object> value, string name) { return WindowsLicence.Text(value, name); }
   private static long Number(Dictionary<string, object> value, string name) { return WindowsLicence.Integer(value, name); }
 
@@ -43,7 +46,7 @@ static class WindowsUpdate {
     // in all.
     if (token == null || token.Length > 12000) throw new Exception("Update signature is invalid.");
     string[] parts = token.Split('.'); if (parts.Length != 3) throw new Exception("Update signature is invalid.");
-    Dictionary<string, object> header = Json.Deserialize<Dictionary<string, object>>(System.Text.Encoding.UTF8.GetString(WindowsLicence.Decode(parts[0])));
+    Dictionary<string, object> header = Json.Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(WindowsLicence.Decode(parts[0])));
     // The header must hold exactly typ, alg and kid, so a header carrying any extra field is
     // rejected.
     if (header.Count != 3 || Text(header, "typ") != "PLATESPEC-UPDATE" || Text(header, "alg") != "ES256") throw new Exception("Update signature is invalid.");
@@ -57,15 +60,15 @@ static class WindowsUpdate {
       ecdsa.HashAlgorithm = CngAlgorithm.Sha256;
       // The signature covers the encoded header and claims text exactly as received, so the claims
       // are parsed only after it passes.
-      if (!ecdsa.VerifyData(System.Text.Encoding.UTF8.GetBytes(parts[0] + "." + parts[1]), signature)) throw new Exception("Update signature is invalid.");
+      if (!ecdsa.VerifyData(Encoding.UTF8.GetBytes(parts[0] + "." + parts[1]), signature)) throw new Exception("Update signature is invalid.");
     }
-    Dictionary<string, object> claims = Json.Deserialize<Dictionary<string, object>>(System.Text.Encoding.UTF8.GetString(WindowsLicence.Decode(parts[1])));
+    Dictionary<string, object> claims = Json.Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(WindowsLicence.Decode(parts[1])));
     string version = Text(claims, "version");
     // The download URL must equal the expected path for this exact version, so a signed manifest
     // cannot point the download anywhere else.
     if (Text(claims, "iss") != "platespec-updates" || Text(claims, "aud") != "platespec-windows-update" || Text(claims, "channel") != "stable" ||
-        !System.Text.RegularExpressions.Regex.IsMatch(version, "^[0-9]{1,3}\\.[0-9]{1,3}\\.[0-9]{1,3}$") || Text(claims, "notes").Length > 2000 ||
-        !System.Text.RegularExpressions.Regex.IsMatch(Text(claims, "sha256"), "^[a-f0-9]{64}$") || Number(claims, "bytes") < 10000 || Number(claims, "bytes") > 200000000 ||
+        !Regex.IsMatch(version, "^[0-9]{1,3}\\.[0-9]{1,3}\\.[0-9]{1,3}$") || Text(claims, "notes").Length > 2000 ||
+        !Regex.IsMatch(Text(claims, "sha256"), "^[a-f0-9]{64}$") || Number(claims, "bytes") < 10000 || Number(claims, "bytes") > 200000000 ||
         Text(claims, "installer") != "nsis" || Text(claims, "url") != LicenceConfig.Endpoint + "/downloads/windows/PLATESPEC-Setup-" + version + ".exe")
       throw new Exception("Update details are invalid.");
     return claims;
@@ -169,7 +172,7 @@ static class WindowsUpdate {
       if (new Version(installed) >= new Version(Text(claims, "version"))) throw new Exception("This update is already installed or has been superseded.");
       // The pause gives the app that launched the helper time to print its result before it is
       // signalled to close.
-      System.Threading.Thread.Sleep(1200);
+      Thread.Sleep(1200);
       // OpenExisting throws if the app is not listening for the signal; that failure reaches the
       // message box.
       using (EventWaitHandle signal = EventWaitHandle.OpenExisting(ShutdownName(InstallDirectory)))
@@ -180,7 +183,7 @@ static class WindowsUpdate {
       // seconds in all.
       for (int attempt = 0; attempt < 60; attempt++) {
         try { using (new FileStream(appPath, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) {} closed = true; break; }
-        catch (IOException) { System.Threading.Thread.Sleep(500); }
+        catch (IOException) { Thread.Sleep(500); }
       }
       if (!closed) throw new Exception("Close PLATESPEC completely, then retry the update.");
       // The package is hashed again just before it runs, in case it changed while the app was
@@ -197,7 +200,7 @@ static class WindowsUpdate {
     } catch (Exception error) {
       // The helper runs with no console for the caller to read, so errors are shown to the user in
       // a message box.
-      System.Windows.Forms.MessageBox.Show(error.Message, "PLATESPEC update", System.Windows.Forms.MessageBoxButtons.OK, System.Windows.Forms.MessageBoxIcon.Error);
+      MessageBox.Show(error.Message, "PLATESPEC update", MessageBoxButtons.OK, MessageBoxIcon.Error);
     }
   }
 
